@@ -1,0 +1,8 @@
+namespace GardeLia.Models
+{
+    public enum WorkMode
+    {
+        Demo = 0,
+        Main = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace GardeLia.RFID
+{
+    internal enum MemoryType
+    {
+        Password, Epc, Tid, User
+    }
+}

@@ -1,0 +1,10 @@
+using GardeLia.Models;
+
+namespace GardeLia.Services
+{
+    public interface ISettingsService
+    {
+        Settings GetSettings();
+        void SaveSettings(Settings settings);
+    }
+}

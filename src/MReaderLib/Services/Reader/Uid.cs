@@ -1,0 +1,31 @@
+namespace MReaderLib.Services.Reader;
+
+public class Uid
+{
+    private readonly byte[] bytes;
+    private readonly TagType tagType;
+
+    public Uid(byte[] bytes, TagType tagType)
+    {
+        this.bytes = bytes;
+        this.tagType = tagType;
+    }
+
+    public Uid(string uhfTag)
+    {
+        this.bytes = StringToByteArray(uhfTag);
+        this.tagType = uhfTag.Length >= 24 ? TagType.UHF : uhfTag.Length == 16 ? TagType.ISO15693 : TagType.ISO14443A;
+    }
+
+    public byte[] AsBytes() => this.bytes;
+
+    public TagType TagType => this.tagType;
+
+    public byte[] AsReverseBytes() => Enumerable.ToArray(Enumerable.Reverse(this.bytes));
+
+    public string AsHex() => BitConverter.ToString(this.bytes).Replace("-", "");
+
+    public override string ToString() => this.AsHex();
+
+    public byte[] StringToByteArray(string hex) => Enumerable.ToArray(((IEnumerable<byte>)Enumerable.Select<int, byte>(Enumerable.Where<int>(Enumerable.Range(0, hex.Length), (Func<int, bool>)(x => x % 2 == 0)), (Func<int, byte>)(x => Convert.ToByte(hex.Substring(x, 2), 16)))));
+}
