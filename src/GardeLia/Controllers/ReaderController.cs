@@ -10,7 +10,7 @@ namespace GardeLia.Controllers
     {
         private readonly IReaderService _readerService;
         private readonly ILogger<ReaderController> _logger;
-        private Answer _lastResponse;
+        private static Answer _lastResponse;
 
         public ReaderController(IReaderService readerService, ILogger<ReaderController> logger)
         {

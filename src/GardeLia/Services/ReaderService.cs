@@ -12,7 +12,7 @@ public class ReaderService : IReaderService
 
     IReader? _reader;
     WorkMode _currentMode;
-    public Dictionary<string, string> uhfTags = new Dictionary<string, string>();
+    public static Dictionary<string, string> uhfTags = new Dictionary<string, string>();
     public ReaderService(ISettingsService settingsService, ILogger<ReaderService> logger)
     {
         _settingsService = settingsService;
@@ -307,7 +307,7 @@ public class ReaderService : IReaderService
                                     string uuid = uids_.Substring(uids_.Length - 16, 16);
                                     sb.Append($"UI{item}{uuid}SI{item}{uids_}|SS{item}{aapss}");
                                     lock (uhfTags)
-                                        uhfTags[uuid] = uids_;
+                                        uhfTags[uids_] = uuid;
                                 }
                                 else
                                     sb.Append($"UI{item}{uids_.PadRight(16, ' ')}SI{item}{uids_}|SS{item}{aapss}");

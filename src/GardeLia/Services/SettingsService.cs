@@ -74,8 +74,7 @@ public class SettingsService : ISettingsService
 
                     var jsonOptions = new JsonSerializerOptions
                     {
-                        WriteIndented = true,
-                        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+                        WriteIndented = true
                     };
 
                     var newJson = JsonSerializer.Serialize(newRoot, jsonOptions);
