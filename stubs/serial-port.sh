@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
-# Stand-in for the serial port's entry in sysfs, not a device: runs COMMAND in a private mount
+# Stand-in for the serial port's entry in sysfs, not a device: runs COMMAND in a private mount and PID
 # namespace (as root) whose /sys/class/tty lists only NAME, so that .NET's SerialPort.GetPortNames
-# lists /dev/NAME, where stubs/rru9816.py links its pseudo-terminal; the link is removed when done.
+# lists /dev/NAME, where stubs/rru9816.py links its pseudo-terminal; when COMMAND ends, all it started
+# ends with it and the link is removed.
 # Usage: bash stubs/serial-port.sh NAME COMMAND [ARG ...]   (NAME such as ttyUSB9)
 set -euo pipefail
 name=$1
