@@ -5,10 +5,12 @@ command line (EPC as hex), each with a reserved memory bank that starts zeroed.
 
 Usage: python3 stubs/rru9816.py PORT EPC [EPC ...]   (PORT such as /dev/ttyUSB9), run inside
 stubs/serial-port.sh, which lists the port for .NET and removes the link when done.
-Frames are [Len, Adr, Cmd, data..., CRC], answers [Len, Adr, Cmd, Status, data..., CRC].
+Frames are [Len, Adr, Cmd, data..., CRC], answers [Len, Adr, Cmd, Status, data..., CRC], each
+sent in two pieces a moment apart, as a serial line delivers it over time.
 """
 import os
 import sys
+import time
 import tty
 
 RESERVED_WORDS = 4
@@ -81,7 +83,10 @@ def serve(port, epcs):
         while pending and len(pending) > pending[0]:
             request, pending = pending[:pending[0] + 1], pending[pending[0] + 1:]
             if crc16(request[:-2]) == request[-2] | request[-1] << 8:
-                os.write(master, reader.answer(request[2], request[3:-2]))
+                answer = reader.answer(request[2], request[3:-2])
+                os.write(master, answer[:len(answer) // 2])
+                time.sleep(0.02)
+                os.write(master, answer[len(answer) // 2:])
 
 
 if __name__ == "__main__":

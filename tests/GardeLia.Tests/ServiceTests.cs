@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using GardeLia.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace GardeLia.Tests;
@@ -77,15 +79,15 @@ public class ServiceTests : IDisposable
     public async Task ResendGivesTheLastAnswer()
     {
         await SaveSettings(0);
-        Assert.Equal(await Send("771"), await Send("97"));
+        var ids = await Send("771");
+        Assert.Null(await Send("99"));
+        Assert.Equal(ids, await Send("97"));
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("99")]
-    public async Task BadRequestGetsNoAnswer(string request)
+    [Fact]
+    public async Task EmptyRequestGetsNoAnswer()
     {
-        var response = await _client.PostAsJsonAsync("/Send", new { request });
+        var response = await _client.PostAsJsonAsync("/Send", new { request = "" });
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
     }
 
@@ -126,5 +128,16 @@ public class ServiceTests : IDisposable
         var id = TagA[^16..];
         Assert.Equal($"8201UI01{id}", await Send($"810UI01{id}"));
         Assert.Equal(new[] { (TagA, false), (TagB, true) }, await ReadTags());
+    }
+
+    [Fact]
+    public async Task MainModeFollowsAChangedReaderPort()
+    {
+        StartReader();
+        await SaveSettings(1, "/dev/ttyUSB8");
+        var readerService = _factory.Services.CreateScope().ServiceProvider.GetRequiredService<IReaderService>();
+        Assert.False(await readerService.CheckStatusAsync());
+        await SaveSettings(1, Port);
+        Assert.True(await readerService.CheckStatusAsync());
     }
 }

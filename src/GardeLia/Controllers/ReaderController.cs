@@ -56,7 +56,7 @@ namespace GardeLia.Controllers
         public Answer SendCmd([FromBody] CmdRequest cmd)
         {
             if (cmd == null || string.IsNullOrEmpty(cmd.Request) || cmd.Request.Length < 2) return null;
-            if (Enum.TryParse<CommandType>(cmd.Request.Substring(0, 2), out CommandType cmdType))
+            if (Enum.TryParse<CommandType>(cmd.Request.Substring(0, 2), out CommandType cmdType) && Enum.IsDefined(typeof(CommandType), cmdType))
             {
                 if (cmdType == CommandType.ResendAnswer) return _lastResponse;
                 _lastResponse = _readerService.GetAnswer(cmdType, cmd.Request);

@@ -176,7 +176,8 @@ namespace GardeLia.RFID
                 serial.Write(cmd, 0, cmd.Length);
                 byte[] rcv = new byte[(int)serial.ReadByte() + 1];
                 rcv[0] = (byte)(rcv.Length - 1);
-                var readed = serial.Read(rcv, 1, rcv.Length - 1);
+                var readed = 0;
+                while (readed < rcv.Length - 1) readed += serial.Read(rcv, 1 + readed, rcv.Length - 1 - readed);
                 if (readed == rcv.Length - 1)
                 {
                     DeviceNo = rcv[1];
@@ -267,7 +268,8 @@ namespace GardeLia.RFID
             var len = (byte)serial.ReadByte();
             var rcv = new byte[len + 1];
             rcv[0] = len;
-            var rc = serial.Read(rcv, 1, len);
+            var rc = 0;
+            while (rc < len) rc += serial.Read(rcv, 1 + rc, len - rc);
             var data2 = new byte[32];
             return rc == len && ResultDataNoParam(rcv, ref data2) && data2[0] == 0;
         }
@@ -286,7 +288,8 @@ namespace GardeLia.RFID
             byte plen = (byte)serial.ReadByte();
             byte[] pack = new byte[plen + 1];
             pack[0] = plen;
-            var rlen = serial.Read(pack, 1, plen);
+            var rlen = 0;
+            while (rlen < plen) rlen += serial.Read(pack, 1 + rlen, plen - rlen);
             if (rlen == plen) return ResultData(pack, ref data);
             else return false;
         }
@@ -389,7 +392,7 @@ namespace GardeLia.RFID
             len = (byte)serial.ReadByte();
             byte[] buff = new byte[len + 1];
             buff[0] = len;
-            readed = serial.Read(buff, 1, len);
+            while (readed < len) readed += serial.Read(buff, 1 + readed, len - readed);
             var data = new byte[32];
             return (readed == len && ResultDataNoParam(buff, ref data) && data[0] == 0);
         }
@@ -409,7 +412,7 @@ namespace GardeLia.RFID
             len = (byte)serial.ReadByte();
             byte[] buff = new byte[len + 1];
             buff[0] = len;
-            readed = serial.Read(buff, 1, len);
+            while (readed < len) readed += serial.Read(buff, 1 + readed, len - readed);
             return (readed == len && ResultData(buff, ref data));
         }
         #endregion

@@ -12,6 +12,7 @@ public class ReaderService : IReaderService
 
     IReader? _reader;
     WorkMode _currentMode;
+    string _currentPort;
     public static Dictionary<string, string> uhfTags = new Dictionary<string, string>();
     public ReaderService(ISettingsService settingsService, ILogger<ReaderService> logger)
     {
@@ -24,6 +25,7 @@ public class ReaderService : IReaderService
     {
         var settings = _settingsService.GetSettings();
         _currentMode = settings.Mode;
+        _currentPort = settings.ReaderPort;
 
         // Диспоузим старый ридер, если есть
         if (_reader != null)
@@ -46,7 +48,7 @@ public class ReaderService : IReaderService
         var settings = _settingsService.GetSettings();
 
         // Проверяем, изменились ли настройки, влияющие на инициализацию ридера
-        if (_currentMode != settings.Mode)
+        if (_currentMode != settings.Mode || _currentPort != settings.ReaderPort)
         {
             _logger.LogInformation("Settings changed. Reinitializing reader...");
             InitializeReader();

@@ -7,7 +7,7 @@ public class SettingsService : ISettingsService
 {
     readonly string _settingsPath;
     readonly ILogger<SettingsService> _logger;
-    readonly object _lock = new object();
+    static readonly object _lock = new object();
 
     public SettingsService(IWebHostEnvironment env, ILogger<SettingsService> logger)
     {
@@ -29,7 +29,7 @@ public class SettingsService : ISettingsService
                 }
 
                 var json = File.ReadAllText(_settingsPath);
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
 
                 if (doc.RootElement.TryGetProperty("Settings", out var settingsElement))
                 {
@@ -84,7 +84,7 @@ public class SettingsService : ISettingsService
 
                 // Читаем весь appsettings.json
                 var json = File.ReadAllText(_settingsPath);
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
 
                 // Создаём словарь для хранения всех полей
                 var allSettings = new Dictionary<string, object>();
