@@ -135,7 +135,8 @@ public class ServiceTests : IDisposable
     {
         StartReader();
         await SaveSettings(1, "/dev/ttyUSB8");
-        var readerService = _factory.Services.CreateScope().ServiceProvider.GetRequiredService<IReaderService>();
+        using var scope = _factory.Services.CreateScope();
+        var readerService = scope.ServiceProvider.GetRequiredService<IReaderService>();
         Assert.False(await readerService.CheckStatusAsync());
         await SaveSettings(1, Port);
         Assert.True(await readerService.CheckStatusAsync());
