@@ -21,11 +21,11 @@ public class Uid
 
     public TagType TagType => this.tagType;
 
-    public byte[] AsReverseBytes() => Enumerable.ToArray(Enumerable.Reverse(this.bytes));
+    public byte[] AsReverseBytes() => Enumerable.Reverse(this.bytes).ToArray();
 
     public string AsHex() => BitConverter.ToString(this.bytes).Replace("-", "");
 
     public override string ToString() => this.AsHex();
 
-    public byte[] StringToByteArray(string hex) => Enumerable.ToArray(((IEnumerable<byte>)Enumerable.Select<int, byte>(Enumerable.Where<int>(Enumerable.Range(0, hex.Length), (Func<int, bool>)(x => x % 2 == 0)), (Func<int, byte>)(x => Convert.ToByte(hex.Substring(x, 2), 16)))));
+    public byte[] StringToByteArray(string hex) => Enumerable.Range(0, hex.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(hex.Substring(x, 2), 16)).ToArray();
 }
