@@ -89,12 +89,12 @@ namespace GardeLia.RFID
         }
         string EncodeHex(byte[] buf, int start, int count)
         {
-            var _sb = new StringBuilder();
-            for (int i = start; i < count + start; i++) _sb.Append(buf[i].ToString("x2").ToUpper());
-            return _sb.ToString();
+            var sb = new StringBuilder();
+            for (int i = start; i < count + start; i++) sb.Append(buf[i].ToString("x2").ToUpper());
+            return sb.ToString();
         }
 
-        byte[] CmdSend(byte cmd, bool hasHeader, params object[] vars)
+        byte[] CmdSend(ReaderCommand cmd, bool hasHeader, params object[] vars)
         {
             var buf = new List<Byte>();
             if (hasHeader)
@@ -102,25 +102,12 @@ namespace GardeLia.RFID
                 buf.Add(0x00);
                 buf.Add(DeviceNo);
             }
-            buf.Add(cmd);
+            buf.Add((byte)cmd);
             foreach (var v in vars)
             {
-                if (v is byte)
-                {
-                    byte by = (byte)v;
-                    buf.Add(by);
-                }
-                if (v is ushort)
-                {
-                    ushort sh = (ushort)v;
-                    Byte[] by = BitConverter.GetBytes(sh);
-                    foreach (var b in by) buf.Add(b);
-                }
-                if (v is string)
-                {
-                    Byte[] by = StringToByteArray(v as string);
-                    buf.AddRange(by);
-                }
+                if (v is byte b) buf.Add(b);
+                if (v is ushort sh) buf.AddRange(BitConverter.GetBytes(sh));
+                if (v is string hex) buf.AddRange(StringToByteArray(hex));
             }
             if (hasHeader) buf[0] = (Byte)(buf.Count - 1 + 2);
             buf.AddRange(crcgen.ComputeChecksumBytes(buf.ToArray()));
@@ -129,10 +116,10 @@ namespace GardeLia.RFID
 
         bool ResultData(byte[] pack, ref byte[] data)
         {
-            UInt16 _crc = BitConverter.ToUInt16(pack, pack.Length - 2);
+            UInt16 crc = BitConverter.ToUInt16(pack, pack.Length - 2);
             var p = new byte[pack.Length - 2];
             Array.Copy(pack, p, pack.Length - 2);
-            if (_crc == crcgen.ComputeChecksum(p))
+            if (crc == crcgen.ComputeChecksum(p))
             {
                 Array.Copy(p, 4, data, 0, p.Length - 4);
                 return true;
@@ -141,10 +128,10 @@ namespace GardeLia.RFID
         }
         bool ResultDataNoParam(byte[] pack, ref byte[] data)
         {
-            UInt16 _crc = BitConverter.ToUInt16(pack, pack.Length - 2);
+            UInt16 crc = BitConverter.ToUInt16(pack, pack.Length - 2);
             var p = new byte[pack.Length - 2];
             Array.Copy(pack, p, pack.Length - 2);
-            if (_crc == crcgen.ComputeChecksum(p))
+            if (crc == crcgen.ComputeChecksum(p))
             {
                 Array.Copy(p, 3, data, 0, p.Length - 3);
                 return true;
@@ -172,13 +159,13 @@ namespace GardeLia.RFID
             {
                 FlushPort();
                 DeviceNo = 0xFF;
-                byte[] cmd = CmdSend(0x01, true);
+                byte[] cmd = CmdSend(ReaderCommand.ReadAll, true);
                 serial.Write(cmd, 0, cmd.Length);
-                byte[] rcv = new byte[(int)serial.ReadByte() + 1];
+                byte[] rcv = new byte[serial.ReadByte() + 1];
                 rcv[0] = (byte)(rcv.Length - 1);
-                var readed = 0;
-                while (readed < rcv.Length - 1) readed += serial.Read(rcv, 1 + readed, rcv.Length - 1 - readed);
-                if (readed == rcv.Length - 1)
+                var received = 0;
+                while (received < rcv.Length - 1) received += serial.Read(rcv, 1 + received, rcv.Length - 1 - received);
+                if (received == rcv.Length - 1)
                 {
                     DeviceNo = rcv[1];
                 }
@@ -204,9 +191,9 @@ namespace GardeLia.RFID
                     serial.ReadTimeout = _timeout;
                     serial.WriteTimeout = _timeout;
                     serial.Open();
-                    var upDno = false;
-                    if (serial.IsOpen) upDno = UpdateDeviceNo();
-                    if (!upDno) Close();
+                    var deviceNoUpdated = false;
+                    if (serial.IsOpen) deviceNoUpdated = UpdateDeviceNo();
+                    if (!deviceNoUpdated) Close();
                     else Opened = serial.IsOpen;
                     return Opened;
                 }
@@ -260,10 +247,7 @@ namespace GardeLia.RFID
                 return false;
             }
             FlushPort();
-            byte[] Data = new byte[100];
-            var epcBytes = StringToByteArray(epc);
-            for (int i = 0; i < epcBytes.Length; i++) Data[i] = epcBytes[i];
-            var arr = CmdSend(0x04, true, (byte)0x06, "00000000", epc);
+            var arr = CmdSend(ReaderCommand.WriteFirst, true, (byte)0x06, "00000000", epc);
             serial.Write(arr, 0, arr.Length);
             var len = (byte)serial.ReadByte();
             var rcv = new byte[len + 1];
@@ -283,7 +267,7 @@ namespace GardeLia.RFID
                 return false;
             }
             FlushPort();
-            byte[] cmd = new byte[] { 0x09, 0x00, 0x01, 0x04, 0x00, 0x00, 0x80, 0x0A, (byte)0x22, 0xDA };
+            byte[] cmd = new byte[] { 0x09, 0x00, 0x01, 0x04, 0x00, 0x00, 0x80, 0x0A, 0x22, 0xDA };
             serial.Write(cmd, 0, cmd.Length);
             byte plen = (byte)serial.ReadByte();
             byte[] pack = new byte[plen + 1];
@@ -385,16 +369,15 @@ namespace GardeLia.RFID
                 return false;
             }
             FlushPort();
-            var arr = CmdSend(28, false, (byte)0x00, (byte)0x03, (byte)0x02, (byte)0x06, sn, (byte)0x00, (byte)0x00, pass, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00);
-            byte len = 0;
-            int readed = 0;
+            var arr = CmdSend(ReaderCommand.WriteKillPassword, false, (byte)0x00, (byte)0x03, (byte)0x02, (byte)0x06, sn, (byte)0x00, (byte)0x00, pass, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00);
+            int received = 0;
             serial.Write(arr, 0, arr.Length);
-            len = (byte)serial.ReadByte();
+            byte len = (byte)serial.ReadByte();
             byte[] buff = new byte[len + 1];
             buff[0] = len;
-            while (readed < len) readed += serial.Read(buff, 1 + readed, len - readed);
+            while (received < len) received += serial.Read(buff, 1 + received, len - received);
             var data = new byte[32];
-            return (readed == len && ResultDataNoParam(buff, ref data) && data[0] == 0);
+            return (received == len && ResultDataNoParam(buff, ref data) && data[0] == 0);
         }
 
         bool ReadReservedKillMemoryBlock(string sn, ref byte[] data)
@@ -405,15 +388,14 @@ namespace GardeLia.RFID
                 return false;
             }
             FlushPort();
-            var arr = CmdSend(24, false, (byte)0x00, (byte)0x02, (byte)0x06, sn, (byte)0x00, (byte)0x00, (byte)0x02, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00);
-            byte len = 0;
-            int readed = 0;
+            var arr = CmdSend(ReaderCommand.ReadReservedKillMemBlock, false, (byte)0x00, (byte)0x02, (byte)0x06, sn, (byte)0x00, (byte)0x00, (byte)0x02, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00);
+            int received = 0;
             serial.Write(arr, 0, arr.Length);
-            len = (byte)serial.ReadByte();
+            byte len = (byte)serial.ReadByte();
             byte[] buff = new byte[len + 1];
             buff[0] = len;
-            while (readed < len) readed += serial.Read(buff, 1 + readed, len - readed);
-            return (readed == len && ResultData(buff, ref data));
+            while (received < len) received += serial.Read(buff, 1 + received, len - received);
+            return (received == len && ResultData(buff, ref data));
         }
         #endregion
 
