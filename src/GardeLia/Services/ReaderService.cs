@@ -1,5 +1,6 @@
 using GardeLia.Models;
 using GardeLia.RFID;
+using MReaderLib.Services.Reader;
 using System.Text;
 
 namespace GardeLia.Services;
@@ -132,54 +133,53 @@ public class ReaderService : IReaderService
                     {
                         if (req.Length < 3) return null;
 
-                        const string author = "82";
-                        bool b = req[2] == '1';
-                        bool allIsZero = req.Length == 3;
-                        string[] targets = allIsZero ? Array.Empty<string>() : ExtractTargets(req);
+                        const string answerCode = "82";
+                        bool eas = req[2] == '1';
+                        bool allTags = req.Length == 3;
+                        string[] targets = allTags ? Array.Empty<string>() : ExtractTargets(req);
 
                         var sb = new StringBuilder();
                         int index = 0;
                         try
                         {
 
-                            List<MReaderLib.Services.Reader.Uid> uids = _reader.ReadAll();
+                            List<Uid> uids = _reader.ReadAll();
 
                             _logger.LogInformation($"{uids.Count} tags found.");
                             if (!uids.Any())
                             {
-                                var answer1 = new Answer()
+                                return new Answer()
                                 {
-                                    SendResult = author + "00"
+                                    SendResult = answerCode + "00"
                                 };
-                                return answer1;
                             }
 
                             for (int i = 0; i < uids.Count; i++)
                             {
                                 var uid = uids[i];
-                                string t = uid.AsHex();
+                                string serial = uid.AsHex();
 
-                                string t2 = t;
-                                if (!allIsZero)
+                                string id = serial;
+                                if (!allTags)
                                 {
-                                    if(uid.TagType == MReaderLib.Services.Reader.TagType.UHF && uhfTags.ContainsKey(t))
+                                    if(uid.TagType == TagType.UHF && uhfTags.ContainsKey(serial))
                                     {
-                                        t2 = uhfTags[t];
-                                        if (!targets.Contains(t2))
+                                        id = uhfTags[serial];
+                                        if (!targets.Contains(id))
                                             continue;
                                     }
                                     else if(!targets.Contains(uid.AsHex()))
                                         continue;
                                 }
 
-                                _reader.SetEas(uid, b);
+                                _reader.SetEas(uid, eas);
 
                                 bool res = _reader.GetProtect(uid);
-                                if (res == b)
+                                if (res == eas)
                                 {
                                     index++;
                                     string item = index.ToString("00");
-                                    sb.Append($"UI{item}{t2}");
+                                    sb.Append($"UI{item}{id}");
                                 }
                             }
                         }
@@ -191,7 +191,7 @@ public class ReaderService : IReaderService
                         }
                         var answer = new Answer()
                         {
-                            SendResult = author + index.ToString("00") + sb?.ToString()
+                            SendResult = answerCode + index.ToString("00") + sb.ToString()
                         };
                         _logger.LogInformation($"Read: {answer}");
                         return answer;
@@ -199,53 +199,51 @@ public class ReaderService : IReaderService
                 case CommandType.ReadTagData:
                     {
                         var sb = new StringBuilder();
-                        const string author = "80";
+                        const string answerCode = "80";
                         int index = 0;
                         try
                         {
                             bool allCards = req.Length > 2 && req[2] == '1';
-                            List<MReaderLib.Services.Reader.Uid> uids = _reader.ReadAll();
+                            List<Uid> uids = _reader.ReadAll();
 
                             _logger.LogInformation($"{uids.Count} tags found.");
                             if (uids.Count == 0)
                             {
-                                var answer1 = new Answer()
+                                return new Answer()
                                 {
-                                    SendResult = author + "00"
+                                    SendResult = answerCode + "00"
                                 };
-                                return answer1;
                             }
 
                             if (!allCards)
                             {
-                                uids = new List<MReaderLib.Services.Reader.Uid>() { uids.First() };
+                                uids = new List<Uid>() { uids.First() };
                             }
                             for (int i = 0; i < uids.Count; i++)
                             {
                                 var uid = uids[i];
-                                string uids_ = uid.AsHex();
+                                string serial = uid.AsHex();
                                 _reader.Protect(uid);
 
-                                string aprot = _reader.GetProtect(uid) ? "1" : "0";
+                                string protect = _reader.GetProtect(uid) ? "1" : "0";
 
                                 index++;
                                 string item = index.ToString("00");
-                                sb.Append($"UI{item}{uids_.PadRight(16, ' ')}SI{item}|SS{item}{aprot}TU{item}0PR{item}00PN{item}00SL{item}|");
+                                sb.Append($"UI{item}{serial.PadRight(16, ' ')}SI{item}|SS{item}{protect}TU{item}0PR{item}00PN{item}00SL{item}|");
                             }
                         }
                         catch (Exception e)
                         {
                             _reader.SoundErr();
                             _logger.LogError("Device returned an error " + e.Message);
-                            var answer1 = new Answer()
+                            return new Answer()
                             {
-                                SendResult = author + "00"
+                                SendResult = answerCode + "00"
                             };
-                            return answer1;
                         }
                         var answer = new Answer()
                         {
-                            SendResult = author + index.ToString("00") + sb?.ToString()
+                            SendResult = answerCode + index.ToString("00") + sb.ToString()
                         };
                         _logger.LogInformation($"ReadInfo: {answer}");
                         return answer;
@@ -253,7 +251,7 @@ public class ReaderService : IReaderService
                 case CommandType.ChangeAlarmMode:
                     {
                         var mode = ProtectionMode.DontTouch;
-                        const string author = "76";
+                        const string answerCode = "76";
                         if (req.Length > 2)
                         {
                             mode = (ProtectionMode)byte.Parse(req.Substring(2, 1));
@@ -266,53 +264,52 @@ public class ReaderService : IReaderService
                         _logger.LogInformation("Set mode " + mode);
                         return new Answer()
                         {
-                            SendResult = author + "Y"
+                            SendResult = answerCode + "Y"
                         };
                     }
                 case CommandType.ReadTagId:
                     {
                         var sb = new StringBuilder();
-                        const string author = "78";
+                        const string answerCode = "78";
                         int index = 0;
                         try
                         {
                             bool allCards = req.Length > 2 && req[2] == '1';
-                            List<MReaderLib.Services.Reader.Uid> uids = _reader.ReadAll();
+                            List<Uid> uids = _reader.ReadAll();
 
                             _logger.LogInformation($"{uids.Count} tags found.");
                             if (!uids.Any())
                             {
-                                var answer1 = new Answer()
+                                return new Answer()
                                 {
-                                    SendResult = author + "00"
+                                    SendResult = answerCode + "00"
                                 };
-                                return answer1;
                             }
 
                             if (!allCards)
                             {
-                                uids = new List<MReaderLib.Services.Reader.Uid>() { uids.First() };
+                                uids = new List<Uid>() { uids.First() };
                             }
                             for (int i = 0; i < uids.Count; i++)
                             {
                                 var uid = uids[i];
-                                string uids_ = uid.AsHex();
-                                if (uid.TagType != MReaderLib.Services.Reader.TagType.ISO14443A)
+                                string serial = uid.AsHex();
+                                if (uid.TagType != TagType.ISO14443A)
                                     _reader.Protect(uid);
 
-                                string aapss = uid.TagType == MReaderLib.Services.Reader.TagType.ISO14443A ? "0" : _reader.GetProtect(uid) ? "1" : "0";
+                                string protect = uid.TagType == TagType.ISO14443A ? "0" : _reader.GetProtect(uid) ? "1" : "0";
 
                                 index++;
                                 string item = index.ToString("00");
-                                if (uids_.Length > 16)
+                                if (serial.Length > 16)
                                 {
-                                    string uuid = uids_.Substring(uids_.Length - 16, 16);
-                                    sb.Append($"UI{item}{uuid}SI{item}{uids_}|SS{item}{aapss}");
+                                    string id = serial.Substring(serial.Length - 16, 16);
+                                    sb.Append($"UI{item}{id}SI{item}{serial}|SS{item}{protect}");
                                     lock (uhfTags)
-                                        uhfTags[uids_] = uuid;
+                                        uhfTags[serial] = id;
                                 }
                                 else
-                                    sb.Append($"UI{item}{uids_.PadRight(16, ' ')}SI{item}{uids_}|SS{item}{aapss}");
+                                    sb.Append($"UI{item}{serial.PadRight(16, ' ')}SI{item}{serial}|SS{item}{protect}");
                             }
                         }
                         catch (Exception e)
@@ -323,7 +320,7 @@ public class ReaderService : IReaderService
                         }
                         var answer = new Answer()
                         {
-                            SendResult = author + index.ToString("00") + sb?.ToString()
+                            SendResult = answerCode + index.ToString("00") + sb.ToString()
                         };
                         _logger.LogInformation($"Read: {answer}");
                         return answer;
